@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SoftwareInspect
+{
+    public partial class App : Application
+    {
+    }
+}
