@@ -137,6 +137,17 @@ namespace SoftwareInspect.Utils
             return getConfig().Port;
         }
 
+        public static bool TryParsePort(string text, out int port)
+        {
+            return int.TryParse(text, System.Globalization.NumberStyles.None, null, out port) && port >= 1 && port <= 65535;
+        }
+
+        public static int InspectPort()
+        {
+            int port;
+            return TryParsePort(Port(), out port) ? port : 8007;
+        }
+
         public static void SaveConfig()
         {
             // Does nothing before the configuration has been loaded or created.

@@ -7,6 +7,7 @@ using NPOI.XSSF.UserModel;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using System.Text.RegularExpressions;
+using BorderStyle = NPOI.SS.UserModel.BorderStyle;
 
 namespace SoftwareInspect.Utils
 {

@@ -273,7 +273,7 @@
                   old_msg_cnt = 0;
                   // Each person id that readSoftwares still returns adds its MAC to the saved
                   // list, so reports kept in the database count toward progress from the start.
-                  dbh.readSoftwares(ref softwares);
+                  dbh.readSoftwares(out softwares);
                   foreach (var kv in softwares)
                   {
                       string mac = dbh.getMacByPersonId(kv.Key);
