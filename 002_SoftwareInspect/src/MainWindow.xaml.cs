@@ -298,6 +298,7 @@
               // Update UI
               bn_inspect.ToolTip = "停止检查";
               img_status.Source = new BitmapImage(new Uri("Images\\stop.png", UriKind.Relative));
+              tb_total.Text = _xlsData.Count.ToString();
               sp_result.Visibility = Visibility.Visible;
               bn_export.Visibility = Visibility.Hidden;
               // Upload, download and settings stay disabled while inspecting, so the person list
