@@ -130,7 +130,7 @@ namespace SoftwareInspect.Utils
                                             var reg = new Regex("[^0-9a-fA-F:\\-]");
                                             var macFmt = reg.Replace(val, "");
 
-                                            if (!IsMac(macFmt))
+                                            if (!IsMac(macFmt.Replace(':', '-').ToUpper()))
                                             {
                                                 var where = string.Format("第{0}行，第{1}列", i + 1, c + 1);
                                                 MessageBox.Show(string.Format("{0} MAC地址非法。原始值: '{1}'，尝试解析为: '{2}'\n请检查并修改《计算机使用情况表》后重新上传！", where, val, macFmt), "提示", MessageBoxButtons.OK, MessageBoxIcon.Error);
