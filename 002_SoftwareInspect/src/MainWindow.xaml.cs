@@ -258,11 +258,14 @@
                   MessageHandle.recvMacList.Clear();
 
                   // With no uploaded rows there is nothing to measure progress against, so the
-                  // method leaves before any listener starts or the UI changes.
+                  // method leaves the inspecting state and returns before any listener starts or
+                  // the UI changes.
                   if (_xlsData.Count == 0)
                   {
                       MessageHandle.ClearSavedDBMacList();
                       LogHelper.WriteLog("未上传Mac列表，清空上次检查结果!");
+                      _startCheck = false;
+                      IsInspecting = false;
                       MessageBox.Show("该软件还未上传《计算机使用情况表》，请尽快上传!");
                       return;
                   }
