@@ -14,9 +14,12 @@ public class ExcelTests : TempHome
     /// <summary>
     /// Runs the action while a timer answers Mono's modal dialogs: a file dialog gets the path
     /// typed into its file-name box, and every dialog is confirmed with its default button.
+    /// Mono's file dialog opens on the desktop folder and refuses to confirm if it is missing, so
+    /// the desktop is pointed at the temporary folder, which every machine has.
     /// </summary>
     private static void AnsweringDialogs(string path, Action action)
     {
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.GetTempPath());
         var timer = new Timer { Interval = 100 };
         timer.Tick += (s, e) =>
         {
