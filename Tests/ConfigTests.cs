@@ -23,6 +23,11 @@ public class ConfigTests : TempHome
         Assert.Equal("2026年3月5日", CfgHelper.CheckDate());
         Assert.Equal("ACME", CfgHelper.CompanyName());
         Assert.Equal("server.local", CfgHelper.IP());
+
+        // Another program that reads the file lets others read it too, but not write it.
+        ForgetConfig();
+        using (File.Open(Path.Combine(Dir, "SoftwareInspect", "SoftwareInspect.cfg"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            Assert.Equal("ACME", CfgHelper.CompanyName());
     }
 
     [Fact]

@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using SoftwareInspect.Utils;
 using Xunit;
 
@@ -132,5 +135,49 @@ public class DatabaseTests : TempHome
         Assert.Equal(new long[] { 1, 2, 3 }, softwares.Keys.OrderBy(k => k));
         Assert.Equal("00-0C-29-AA-AA-AA;AA-BB-CC-DD-EE-01", persons[1][4]);
         Assert.Equal("00-0C-29-BB-BB-BB;AA-BB-CC-DD-EE-09", persons[3][2]);
+    }
+
+    [Fact]
+    public void AReimportedPersonListDoesNotHandOldSoftwareToAnotherDevice()
+    {
+        using (var db = new DBHelper(DbPath, true))
+        {
+            db.write2PersonTable(PersonSheet(new[] { "IT", "Zhang", "AA-BB-CC-DD-EE-01", "" }));
+            db.writeSoftwareOneInfo(Report("AA-BB-CC-DD-EE-09"));     // anonymous person 2
+            db.writeSoftwareOneInfo(Report("AA-BB-CC-DD-EE-0A"));     // anonymous person 3
+        }
+
+        using (var db = new DBHelper(DbPath, true))
+        {
+            db.write2PersonTable(PersonSheet(new[] { "IT", "Zhang", "AA-BB-CC-DD-EE-01", "" }));
+            Assert.Equal(1, db.writeSoftwareOneInfo(Report("AA-BB-CC-DD-EE-0A", "av")));
+        }
+    }
+
+    /// <summary>Opens a helper on another thread, as the result writer does, and tells whether it got the lock in time.</summary>
+    private bool OtherThreadCanOpen()
+    {
+        return Task.Run(() => { using (new DBHelper(DbPath, true)) { } }).Wait(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public void AFailedOpenOrCommitLeavesTheDatabaseUsable()
+    {
+        var broken = Path.Combine(Dir, "broken.db");
+        File.WriteAllText(broken, new string('x', 4096));
+        Assert.ThrowsAny<Exception>(() => new DBHelper(broken, true));
+        Assert.True(OtherThreadCanOpen());
+
+        // Another program keeps reading, so the commit finds the file busy.
+        var db = new DBHelper(DbPath, true);
+        db.write2PersonTable(PersonSheet(new[] { "IT", "Zhang", "AA-BB-CC-DD-EE-01", "" }));
+        using (var reader = new SQLiteConnection("Data Source=" + DbPath))
+        {
+            reader.Open();
+            var select = new SQLiteCommand("BEGIN; SELECT * FROM software;", reader).ExecuteReader();
+            Assert.ThrowsAny<Exception>(() => db.Dispose());
+            select.Close();
+        }
+        Assert.True(OtherThreadCanOpen());
     }
 }

@@ -90,6 +90,9 @@ public class ExcelTests : TempHome
         CfgHelper.getConfig().CheckDate = "2026-01-01";
         var path = Path.Combine(Dir, "result.xls");
         File.Copy(Path.Combine("ExcelTemplate", "ComputerChecks.xls"), path);
+        // A longer file than the workbook that is written back: no byte of it may stay behind.
+        using (var fs = File.OpenWrite(path))
+            fs.SetLength(fs.Length + 65536);
         ExcelHelper.savedDBClientInfoCount = 4;
         ExcelHelper.InspectedClientPercent = 0.8;
 
@@ -120,5 +123,6 @@ public class ExcelTests : TempHome
         Assert.Equal(1, install.GetRow(6).GetCell(6).NumericCellValue);
 
         Assert.Equal("Li", wk.GetSheetAt(2).GetRow(3).GetCell(1).StringCellValue);
+        Assert.True(new FileInfo(path).Length < 65536);
     }
 }

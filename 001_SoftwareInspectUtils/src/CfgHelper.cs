@@ -63,7 +63,7 @@ namespace SoftwareInspect.Utils
 
         internal static SoftwareInspectConfig getObjectByCfg(string cfgFileName)
         {
-            using (var fs = new FileStream(cfgFileName, FileMode.Open))
+            using (var fs = new FileStream(cfgFileName, FileMode.Open, FileAccess.Read))
             {
                 MemoryStream ms = new MemoryStream();
                 fs.Position = 0;

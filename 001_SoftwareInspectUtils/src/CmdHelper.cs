@@ -37,22 +37,19 @@ namespace SoftwareInspect.Utils
                 if (File.Exists(_dotNetPath))
                 {
                     string[] cmdstrs = { cmd };
+                    // Cmd returns once its shell has exited, so no shell is left to close.
                     string resluts = Cmd(cmdstrs);
-                    // Kills every process named "cmd" on the machine, not only the one started by
-                    // Cmd.
-                    CloseProcess("cmd");
                 }
             }
             catch (Exception)
             {
             }
-            try
+            // Waits for service registration to settle before querying its state.
+            Thread.Sleep(1000);
+            // The service name is taken to be the executable's file name without extension; an
+            // error, such as an unknown service or missing rights, is thrown to the caller.
+            using (ServiceController sc = new ServiceController(Path.GetFileNameWithoutExtension(servicePath)))
             {
-                // Waits for service registration to settle before querying its state.
-                Thread.Sleep(1000);
-                // The service name is taken to be the executable's file name without extension;
-                // any error, such as an unknown service, is swallowed.
-                ServiceController sc = new ServiceController(Path.GetFileNameWithoutExtension(servicePath));
                 // Starts the service only from Stopped or StopPending; a service that is already
                 // running is left alone.
                 if (sc != null && (sc.Status.Equals(ServiceControllerStatus.Stopped) || sc.Status.Equals(ServiceControllerStatus.StopPending)))
@@ -60,9 +57,6 @@ namespace SoftwareInspect.Utils
                     sc.Start();
                 }
                 sc.Refresh();
-            }
-            catch (Exception)
-            {
             }
         }
 
@@ -81,7 +75,6 @@ namespace SoftwareInspect.Utils
                 {
                     string[] cmdstrs = { cmd };
                     string resluts = Cmd(cmdstrs);
-                    CloseProcess("cmd");
                 }
             }
             catch (Exception)
@@ -109,6 +102,7 @@ namespace SoftwareInspect.Utils
             p.StartInfo.RedirectStandardError = true;//重定向输出
             p.StartInfo.CreateNoWindow = true;//不创建新窗口
             p.Start();//启动程序
+            p.BeginErrorReadLine();// 在后台读空错误输出，以免子进程写满管道而阻塞
             p.StandardInput.AutoFlush = true;
             for (int i = 0; i < cmd.Length; i++)
             {

@@ -76,28 +76,43 @@ namespace SoftwareInspect.Utils
 
 
             // Taken before opening so that opening and the transaction are serialized too; if Open
-            // or BeginTransaction throws, the lock is never released.
+            // or BeginTransaction throws, the lock is released before the error is passed on.
             System.Threading.Monitor.Enter(dbLock); //过程处理期间将其他的线程排斥在外 
-            _dbConnection.Open();
-            _tran = _dbConnection.BeginTransaction();
+            try
+            {
+                _dbConnection.Open();
+                _tran = _dbConnection.BeginTransaction();
+            }
+            catch
+            {
+                _dbConnection.Close();
+                System.Threading.Monitor.Exit(dbLock);
+                throw;
+            }
         }
         /// <summary>
         /// 如果为写操作，提交事务
         /// </summary>
         public void Dispose()
         {
-            if (_forWrite)
+            try
             {
-                // Writers commit everything done through this instance at once; readers roll back,
-                // discarding any accidental writes.
-                _tran.Commit();
+                if (_forWrite)
+                {
+                    // Writers commit everything done through this instance at once; readers roll
+                    // back, discarding any accidental writes.
+                    _tran.Commit();
+                }
+                else
+                {
+                    _tran.Rollback();
+                }
             }
-            else
+            finally
             {
-                _tran.Rollback();
+                _dbConnection.Close();
+                System.Threading.Monitor.Exit(dbLock);
             }
-            _dbConnection.Close();
-            System.Threading.Monitor.Exit(dbLock);
         }
 
         public SQLiteDataReader ExecuteReader(string sql)
@@ -277,7 +292,7 @@ namespace SoftwareInspect.Utils
 
         /// <summary>
         /// Prefixes and full addresses of virtual or special adapters; matching is StartsWith on
-        /// uppercase hyphenated text, so entries in lower case or other notation never match.
+        /// uppercase hyphenated text, so the entries are written that way too.
         /// </summary>
         static List<string> virtualMacList = new List<string>(){
 "00-05-69",    //vmware1
@@ -321,7 +336,7 @@ namespace SoftwareInspect.Utils
  "54-55-43-44-52-09",
 
 // Genymotion
- "54-EF-14-71-E4-OE",
+ "54-EF-14-71-E4-0E",
 
 // Nox
  "54-BA-C6-FF-74-10",
@@ -352,7 +367,7 @@ namespace SoftwareInspect.Utils
 "00-53-45-00-00-00",
 
 		// Fabric Embed
-"80-00-60-0f-e8-00",
+"80-00-60-0F-E8-00",
 
 		//Dass HELBIG EV100/A
 "58-2C-80-13-92-63",
@@ -671,6 +686,12 @@ namespace SoftwareInspect.Utils
                 // contiguous from 1.
                 id = (long)rd["cnt"] + 1;
             }
+            // Software rows outlive a re-imported person list, so an id that still owns some is
+            // passed over.
+            while (existedData(id))
+            {
+                id++;
+            }
 
             return false;
 
@@ -679,10 +700,12 @@ namespace SoftwareInspect.Utils
         {
             // 避免重复输入
             string sql = string.Format("SELECT * FROM software WHERE personid='{0}'", id);
-            SQLiteDataReader reader = ExecuteReader(sql);
-            if (reader.Read())
+            using (SQLiteDataReader reader = ExecuteReader(sql))
             {
-                return true;
+                if (reader.Read())
+                {
+                    return true;
+                }
             }
             return false;
         }

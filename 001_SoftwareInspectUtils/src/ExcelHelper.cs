@@ -200,6 +200,7 @@ namespace SoftwareInspect.Utils
                 // Column 0 is a 1-based sequence number. Columns 1 to 9 take data[j][0..8], so
                 // each data row needs at least 9 entries.
                 var N = 10;
+                var style = sheet.Workbook.CreateCellStyle();
                 for (int i = 5, j = 0; j < data.Count; ++j, ++i)
                 {
                     var row = sheet.CreateRow(i);
@@ -208,8 +209,9 @@ namespace SoftwareInspect.Utils
                     {
                         var cell = row.CreateCell(k);
                         
-                        // This edits the cell's shared CellStyle object, so the border change may
-                        // also apply to other cells using that style.
+                        // The data cells share one new style, so the border change leaves the
+                        // workbook's default style and the cells that use it alone.
+                        cell.CellStyle = style;
                         cell.CellStyle.BorderBottom = BorderStyle.Thin;
                         cell.CellStyle.BorderLeft = BorderStyle.Thin;
                         cell.CellStyle.BorderRight = BorderStyle.Thin;
@@ -261,6 +263,7 @@ namespace SoftwareInspect.Utils
                 int w8Num=0;
                 int w10Num=0;
                 int w11Num=0;
+                var style = sheet.Workbook.CreateCellStyle();
                 for (int i = 0; i < data.Count; ++i, ++M)
                 {
                     bool wpsFetched = false;
@@ -268,7 +271,7 @@ namespace SoftwareInspect.Utils
                     for (int j = 0; j < N; ++j)
                     {
                         var cell = row.CreateCell(j);
-                        
+                        cell.CellStyle = style;
                         cell.CellStyle.BorderBottom = BorderStyle.Thin;
                         cell.CellStyle.BorderLeft = BorderStyle.Thin;
                         cell.CellStyle.BorderRight = BorderStyle.Thin;
@@ -344,13 +347,14 @@ namespace SoftwareInspect.Utils
         public static void WriteAbsentList(string fileName, List<List<string>> data)
         {
             OpenWorkbookForWrite(fileName, 2, (sheet) => {
+                var style = sheet.Workbook.CreateCellStyle();
                 for (int i = 3, j = 0; j < data.Count; ++j, ++i)
                 {
                     var row = sheet.CreateRow(i);
                     for (int k = 0; k < 4; ++k)
                     {
                         var cell = row.CreateCell(k);
-                        
+                        cell.CellStyle = style;
                         cell.CellStyle.BorderBottom = BorderStyle.Thin;
                         cell.CellStyle.BorderLeft = BorderStyle.Thin;
                         cell.CellStyle.BorderRight = BorderStyle.Thin;
@@ -388,9 +392,8 @@ namespace SoftwareInspect.Utils
                     callback(sheet);
                 }
 
-                // FileMode.Open does not truncate. If the new workbook is shorter than the old
-                // file, stale trailing bytes remain.
-                using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.ReadWrite))
+                // FileMode.Create empties the file first, so no bytes of a longer old file remain.
+                using (FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite))
                 {
                     wk.Write(fs);
                 }

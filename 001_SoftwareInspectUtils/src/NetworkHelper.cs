@@ -25,6 +25,8 @@ namespace SoftwareInspect.Utils
             pProcess.StartInfo.CreateNoWindow = true;
             pProcess.Start();
             string strOutput = pProcess.StandardOutput.ReadToEnd();
+            pProcess.WaitForExit();
+            pProcess.Close();
 
             // The IP group allows optional dots, so it can also match digit runs that are not IPs.
             // MACs are taken with or without '-'.

@@ -186,8 +186,9 @@ namespace SoftwareInspect.Utils
         /// <summary>
         /// Removes any earlier registration first, then runs InstallUtil through Cmd, then waits
         /// and starts the service named after the file name without extension, e.g.
-        /// "D:\svc\Agent.exe" gives service "Agent". Exceptions in either step are caught and
-        /// ignored, so the method returns normally whether or not the service ends up running.
+        /// "D:\svc\Agent.exe" gives service "Agent". An error of the install step is ignored, but
+        /// one of the start step, such as an unknown service or missing rights, is thrown to the
+        /// caller.
         /// </summary>
         public static void InstallService(string servicePath)
         {
@@ -202,7 +203,6 @@ namespace SoftwareInspect.Utils
                 {
                     string[] cmd = { installContent };
                     string result = CmdHelper.Cmd(cmd);
-                    CmdHelper.CloseProcess("cmd");//关闭命令行进程
                 }
 
             }
@@ -211,12 +211,11 @@ namespace SoftwareInspect.Utils
             }
 
 
-            try
+            // A one-second pause separates installation from the start attempt; if no service
+            // with that name exists, reading Status throws to the caller.
+            Thread.Sleep(1000);
+            using (ServiceController one = new ServiceController(Path.GetFileNameWithoutExtension(servicePath)))
             {
-                // A one-second pause separates installation from the start attempt; if no service
-                // with that name exists, reading Status throws and the catch ends the method.
-                Thread.Sleep(1000);
-                ServiceController one = new ServiceController(Path.GetFileNameWithoutExtension(servicePath));
                 // Starts only from Stopped or StopPending; a service that is Running or
                 // StartPending is left as it is.
                 if (one != null && (one.Status.Equals(ServiceControllerStatus.Stopped) ||
@@ -225,9 +224,6 @@ namespace SoftwareInspect.Utils
                     one.Start();
                 }
                 one.Refresh();
-            }
-            catch
-            {
             }
 
         }
@@ -246,7 +242,6 @@ namespace SoftwareInspect.Utils
                 {
                     string[] cmd = { uninstallContent };
                     string result = CmdHelper.Cmd(cmd);
-                    CmdHelper.CloseProcess("cmd");//关闭命令行进程
                 }
             }
             catch
@@ -270,6 +265,9 @@ namespace SoftwareInspect.Utils
             myprocess.StartInfo.RedirectStandardError = true;//错误信息重定向
             myprocess.StartInfo.CreateNoWindow = true;
             myprocess.Start();
+            // Standard error is drained in the background, so a shell writing much to it does not
+            // block.
+            myprocess.BeginErrorReadLine();
 
             myprocess.StandardInput.AutoFlush = true;
             for (int i = 0; i < cmd.Length; i++)
@@ -348,11 +346,11 @@ namespace SoftwareInspect.Utils
             "00-05-69","00-0C-29","00-50-56","00-1C-14","00-1C-42","00-03-FF","00-0F-4B","00-16-3E","08-00-27",
             "00-FF","00-A0-D5","00-09-0F","00-1E-10-1F-00-01","00-00-00-00-00-30","00-0F-B0-3A-B4-80","00-10-74-A1-DA-1B",
             "00-21-9B-2A-0A-9C","00-00-00-00-00-30","00-26-37-BD-39-42","00-11-22-33-44-55","65-90-07-42-F1",
-            "00-A0-C6-00-00-00","20-41-53-59-4E-FF","00-22-2C-FF-FF-FF","54-55-43-44-52-09","54-EF-14-71-E4-OE",
+            "00-A0-C6-00-00-00","20-41-53-59-4E-FF","00-22-2C-FF-FF-FF","54-55-43-44-52-09","54-EF-14-71-E4-0E",
             "54-BA-C6-FF-74-10","44-45-53-54-42-00","00-30-70-00-00-01","00-02-03-04-05-06","44-45-53-54-4F-53",
 
             "00-15-86-3D-0A-57","00-1F-81-00-08-30",	"00-1B-10-00-2A-EC","00-15-83-15-A3-10","00-15-83-07-C6-5A",
-            "00-15-83-0B-13-C0","00-1F-81-00-02-00","00-1F-81-00-02-DD","00-53-45-00-00-00","80-00-60-0f-e8-00",
+            "00-15-83-0B-13-C0","00-1F-81-00-02-00","00-1F-81-00-02-DD","00-53-45-00-00-00","80-00-60-0F-E8-00",
             "58-2C-80-13-92-63","00-05-9A-3C-7A-00","00-05-9A-3C-78-00","00-A0-C6-00-00-00","00-04-0E-FF-FF-FF",
             "00-00-00-00-00-01","00-11-F5-0D-8A-E8","00-20-07-01-16-06","0D-0B-00-00-E0-00",
            "90-4C-E5-0B-C8-8E","00-1C-23-38-49-A4","00-12-3F-82-7C-32","00-11-11-32-C3-77","00-24-D6-AE-3E-39",
@@ -412,10 +410,20 @@ namespace SoftwareInspect.Utils
             }
 
             // The lock is taken before the open, so the connection and its transaction are used
-            // only while this instance holds dbLock.
+            // only while this instance holds dbLock. If opening fails, no instance exists to be
+            // disposed, so the lock is released here.
             Monitor.Enter(dbLock);
-            _dbConnection.Open();
-            _tran = _dbConnection.BeginTransaction();
+            try
+            {
+                _dbConnection.Open();
+                _tran = _dbConnection.BeginTransaction();
+            }
+            catch
+            {
+                _dbConnection.Close();
+                Monitor.Exit(dbLock);
+                throw;
+            }
         }
 
         /// <summary>
@@ -425,17 +433,23 @@ namespace SoftwareInspect.Utils
         /// </summary>
         public void Dispose()
         {
-            if (_forWrite)
+            try
             {
-                _tran.Commit();
+                if (_forWrite)
+                {
+                    _tran.Commit();
+                }
+                else
+                {
+                    _tran.Rollback();
+                }
             }
-            else
+            finally
             {
-                _tran.Rollback();
+                // Also when the commit or rollback throws, so later helpers do not wait forever.
+                _dbConnection.Close();
+                Monitor.Exit(dbLock);
             }
-
-            _dbConnection.Close();
-            Monitor.Exit(dbLock);
         }
 
 
@@ -936,6 +950,10 @@ namespace SoftwareInspect.Utils
             {
                 dr.Close();
             }
+            // Software rows outlive a re-imported person list, so an id that still owns some is
+            // passed over instead of being handed to this client.
+            while (existedData(id))
+                id++;
             return false;
         }
 
@@ -1008,10 +1026,12 @@ namespace SoftwareInspect.Utils
         private bool existedData(Int64 id)
         {
             string sql = string.Format("SELECT * FROM software WHERE personid='{0}'", id);
-            SQLiteDataReader dr = ExecuteReader(sql);
-            if (dr.Read())
+            using (SQLiteDataReader dr = ExecuteReader(sql))
             {
-                return true;
+                if (dr.Read())
+                {
+                    return true;
+                }
             }
             return false;
         }
