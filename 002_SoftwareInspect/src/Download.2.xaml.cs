@@ -29,6 +29,7 @@ namespace SoftwareInspect
                 MessageBox.Show("请输入服务器IP!", "系统提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            CfgHelper.getConfig().IP = tb_server.Text.Trim();
             if (IsCorrentIP(CfgHelper.IP()))
             {
                 CfgHelper.SaveConfig();

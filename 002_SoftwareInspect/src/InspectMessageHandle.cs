@@ -134,7 +134,8 @@ namespace SoftwareInspect
 
                                 if (ret)
                                 {
-                                    lock (cntLockCilentCount)
+                                    // 与加入时同一把锁，列表只在一把锁下修改
+                                    lock (cntLockFinishedCount)
                                     {
                                         // 认证成功Client退出后，将用户从已连接列表中移除
                                         if (ConnectClient.ConnectedCount > 0)
@@ -187,7 +188,7 @@ namespace SoftwareInspect
             }
             catch (JsonReaderException jsonEx)
             {
-                Console.WriteLine(jsonEx.Data?.ToString() + "is not valid json!");
+                LogHelper.WriteLog("Message is not valid json! " + jsonEx.Message);
             }
         }
 
@@ -217,7 +218,7 @@ namespace SoftwareInspect
 
             if (File.Exists(iniFile))
             {
-                using (StreamReader sr = new StreamReader(File.Open(iniFile, FileMode.Open)))
+                using (StreamReader sr = new StreamReader(File.Open(iniFile, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
                     for (int i = 0; !sr.EndOfStream && i < 2; i++)
                     {

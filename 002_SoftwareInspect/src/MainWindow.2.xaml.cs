@@ -616,10 +616,9 @@ namespace SoftwareInspect
                             ++i;
                             continue;
                         }
-                        // The separator depends on the index, not on whether anything was written
-                        // before. If the name is blank and the version is "10", the cell reads
-                        // "，\n10。".
-                        if (i != 0)
+                        // The separator goes only after something already written, so a blank name
+                        // and version "10" give "10。".
+                        if (localString.Length > 0)
                         {
                             localString += "，\n";
                         }
@@ -872,9 +871,8 @@ namespace SoftwareInspect
 
         private static int getSoftwareTypeOrder(string st)
         {
-            // The pre-installed OS type is absent from this list, so it sorts with unknown types
-            // after databases.
-            string[] orderList = new string[] { "操作系统", "办公软件", "杀毒软件", "工业软件", "数据库" };
+            // The pre-installed OS type sorts beside the operating system.
+            string[] orderList = new string[] { "操作系统", "预装操作系统", "办公软件", "杀毒软件", "工业软件", "数据库" };
             int ret = 999;
             for (int i = 0; i < orderList.Length; ++i)
             {

@@ -255,7 +255,8 @@
                   dbh.readPersonData(ref _xlsData);
 
                   dbh.clearSoftwareInfo();
-                  MessageHandle.recvMacList.Clear();
+                  lock (MessageHandle.recvMacList)
+                      MessageHandle.recvMacList.Clear();
 
                   // With no uploaded rows there is nothing to measure progress against, so the
                   // method leaves the inspecting state and returns before any listener starts or
@@ -455,7 +456,8 @@
 
           /// <summary>
           /// Creates the monitor server on port 8008 once per process, since _websv is static, and
-          /// starts it in the finally block on a background task so the constructor is not held up.
+          /// starts it on a background task so the constructor is not held up. A failure, such as
+          /// the port being in use, is logged.
           /// </summary>
           private void StartMonitor()
           {
@@ -474,15 +476,12 @@
                           _websv.Log.File = LogHelper.GetNetLogFile();
                           _websv.KeepClean = true;
                       };
+                      _websv.Start();
                   }
                   catch (Exception e)
                   {
 
                       LogHelper.WriteLog(string.Format("Start Monitor Error :{0}", e.Message));
-                  }
-                  finally
-                  {
-                      _websv.Start();
                   }
 
               });
@@ -865,11 +864,11 @@
                   string text = "";
                   // Joins name, version, id and date, skipping blank ones; the fifth item, Type,
                   // is excluded here and only picks the column. Example: name N, blank version, id
-                  // I, date D gives "N，\nI，\nD。".
+                  // I, date D gives "N，\nI，\nD。", and a blank name gives no leading separator.
                   for (int i = 0; i < l.Count - 1; ++i)
                   {
                       if (string.IsNullOrWhiteSpace(l[i])) continue;
-                      if (i != 0) text += "，\n";
+                      if (text.Length > 0) text += "，\n";
                       text += l[i];
                   }
                   if (!string.IsNullOrWhiteSpace(text))
@@ -1129,12 +1128,12 @@
           }
 
           /// <summary>
-          /// Gives a sort index by position in the list; names not in it, including the
-          /// preinstalled-OS label, get 999 and sort last.
+          /// Gives a sort index by position in the list, with the preinstalled-OS label beside the
+          /// operating system; names not in it get 999 and sort last.
           /// </summary>
           private static int getSoftwareTypeOrder(string st)
           {
-              string[] stList = new string[5] { "操作系统", "办公软件", "杀毒软件", "工业软件", "数据库" };
+              string[] stList = new string[6] { "操作系统", "预装操作系统", "办公软件", "杀毒软件", "工业软件", "数据库" };
               int res = 999;
               for (int i = 0; i < stList.Length; ++i)
               {

@@ -173,9 +173,12 @@ namespace SoftwareInspect
         {
             base.OnOpen();
 
-            if (!ConnectIpMac.ContainsKey(Context.UserEndPoint.Address))
+            lock (ConnectIpMac.SyncRoot)
             {
-                ConnectIpMac.Add(Context.UserEndPoint.Address, "");
+                if (!ConnectIpMac.ContainsKey(Context.UserEndPoint.Address))
+                {
+                    ConnectIpMac.Add(Context.UserEndPoint.Address, "");
+                }
             }
             LogHelper.WriteLog(String.Format("OnOpen: {0}", Context.UserEndPoint.Address));
         }
@@ -191,8 +194,11 @@ namespace SoftwareInspect
                     {
                         case MESSAGETYPE.INSPECTRESULT_MSGTYPE:
                             string mac = (string)jObj.GetValue("mac");
-                            recvMacList.Add(mac);
-                            LogHelper.WriteLog(String.Format("接收到检测结果，MAC数量：{0},检测的mac地址为{1}", recvMacList.Count, mac));
+                            lock (recvMacList)
+                            {
+                                recvMacList.Add(mac);
+                                LogHelper.WriteLog(String.Format("接收到检测结果，MAC数量：{0},检测的mac地址为{1}", recvMacList.Count, mac));
+                            }
                             if (MainWindow._xlsMac.Contains(mac))
                             {
                                 LogHelper.WriteLog(String.Format("检测到MAC地址：{0}", mac));
@@ -223,7 +229,7 @@ namespace SoftwareInspect
             }
             catch (JsonReaderException jex)
             {
-                Console.WriteLine(jex.Data + "is not valid json!");
+                LogHelper.WriteLog("Message is not valid json! " + jex.Message);
             }
 
         }
@@ -263,7 +269,8 @@ namespace SoftwareInspect
                 info.Mac = GetMatchedPersonMac(info.Mac);
             }
             nf.Notify(info);
-            ConnectIpMac[Context.UserEndPoint.Address] = info.Mac;
+            lock (ConnectIpMac.SyncRoot)
+                ConnectIpMac[Context.UserEndPoint.Address] = info.Mac;
            
             string devKey = string.Format("{0}:{1}", Context.UserEndPoint.Address, Context.UserEndPoint.Port);
             Check.AddCheckDeviceInfo(info.Mac, devKey);
@@ -276,7 +283,6 @@ namespace SoftwareInspect
                 {
                     try
                     {
-                        EndInspectMsg.Id = CfgHelper.Password();
                         Send(EndInspectMsg.ToString());
                     }
                     catch (Exception e)
@@ -303,8 +309,7 @@ namespace SoftwareInspect
             ToClientMsg ack = new ToClientMsg()
             {
                 MsgType = MESSAGETYPE.EXITINSPECT_MSGTYPE,
-                Result = result,
-                Id = CfgHelper.Password()
+                Result = result
             };
             Send(ack.ToString());
         }
@@ -359,7 +364,7 @@ namespace SoftwareInspect
             LogHelper.WriteLog(String.Format("服务端ini文件：{0}", fullpath));
             if (File.Exists(fullpath) == true)
             {
-                FileStream fStream = File.Open(fullpath, FileMode.Open);
+                FileStream fStream = File.Open(fullpath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 using (StreamReader sr = new StreamReader(fStream))
                 {
                     int line_c = 0;

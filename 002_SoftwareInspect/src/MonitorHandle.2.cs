@@ -107,7 +107,13 @@ namespace SoftwareInspect
                                 if (rawMessage.ContainsKey("time"))
                                 {
                                     // 单位 s
-                                    timeInterval = rawMessage["time"].ToObject<int>() * 1000;
+                                    timeInterval = rawMessage["time"].ToObject<int>() * 1000.0;
+                                }
+                                // 定时器只接受 1 到 int.MaxValue 毫秒
+                                if (timeInterval <= 0 || timeInterval > int.MaxValue)
+                                {
+                                    SendResult(MESSAGETYPE.WEB_START_MSGTYPE, "WebStart", taskId, 1002, false);
+                                    return;
                                 }
                                 if (MainWindow.getMainWindow()._startCheck) {
                                     if (MainWindow.TaskIdManager.GetTaskId() == taskId) {
@@ -167,7 +173,7 @@ namespace SoftwareInspect
             }
             catch (JsonReaderException ioe)
             {
-                System.Console.WriteLine(ioe.Data + "is not valid json!");
+                LogHelper.WriteLog("Message is not valid json! " + ioe.Message);
             }
         }
 

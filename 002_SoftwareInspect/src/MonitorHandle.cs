@@ -107,10 +107,16 @@ namespace SoftwareInspect
                                 SendResult((MESSAGETYPE)c, "WebStart", "", 1002, false);
                                 return;
                             }
-                            Int32 time = 60000;
+                            double time = 60000;
                             if (jo.ContainsKey("time"))
                             {
-                                time = jo["time"].ToObject<Int32>()*1000;
+                                time = jo["time"].ToObject<Int32>()*1000.0;
+                            }
+                            /// 定时器只接受 1 到 Int32.MaxValue 毫秒
+                            if (time <= 0 || time > Int32.MaxValue)
+                            {
+                                SendResult((MESSAGETYPE)c, "WebStart", taskId, 1002, false);
+                                return;
                             }
                             if (MainWindow.getMainWindow()._startCheck)
                             {
@@ -171,7 +177,7 @@ namespace SoftwareInspect
             }
             catch (JsonReaderException exp)
             {
-                Console.WriteLine(exp.Data + "is not valid json!");
+                LogHelper.WriteLog("Message is not valid json! " + exp.Message);
             }
         }
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)

@@ -22,7 +22,9 @@ namespace SoftwareInspect
             _exited = new ManualResetEvent(false);
             _queue = new ConcurrentQueue<ClientInfo>();
             _cancellationTokenSource = new CancellationTokenSource();
-            _processingTask = Task.Factory.StartNew(() => ProcessQueue(_cancellationTokenSource.Token), _cancellationTokenSource.Token);
+            // The task is started whatever the token says, so a Close right after construction
+            // still finds it run to its end.
+            _processingTask = Task.Factory.StartNew(() => ProcessQueue(_cancellationTokenSource.Token));
         }
 
         public int Count
@@ -62,7 +64,8 @@ namespace SoftwareInspect
                         {
                             db.writeSoftwareOneInfo(message);
                             MessageHandle.AddSavedDBMac(message.Mac);
-                            MessageHandle.recvMacList.Add(message.Mac);
+                            lock (MessageHandle.recvMacList)
+                                MessageHandle.recvMacList.Add(message.Mac);
                             MainWindow.UpdateCount();
                         }
 
@@ -161,6 +164,9 @@ namespace SoftwareInspect
 
         public void Close()
         {
+            // A second Close, such as Dispose after Close, finds the event already closed.
+            if (!_enabled)
+                return;
             _enabled = false;
             _cancellationTokenSource.Cancel();
             _processingTask.Wait();

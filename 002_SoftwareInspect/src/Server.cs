@@ -146,9 +146,12 @@ namespace SoftwareInspect
         protected override void OnOpen()
         {
             base.OnOpen();
-            if (!(ConnectIpMac.ContainsKey(Context.UserEndPoint.Address)))
+            lock (ConnectIpMac.SyncRoot)
             {
-                ConnectIpMac.Add(Context.UserEndPoint.Address, "");
+                if (!(ConnectIpMac.ContainsKey(Context.UserEndPoint.Address)))
+                {
+                    ConnectIpMac.Add(Context.UserEndPoint.Address, "");
+                }
             }
             LogHelper.WriteLog(string.Format("OnOpen: {0}", Context.UserEndPoint.Address));
         }
@@ -167,8 +170,11 @@ namespace SoftwareInspect
                         //处理接收到的客户端检测消息
                         case MESSAGETYPE.INSPECTRESULT_MSGTYPE:
                             String mac = (String)jMsg.GetValue("mac");
-                            recvMacList.Add(mac); //从Client端接受到的消息
-                            LogHelper.WriteLog(String.Format("接收到检测结果，MAC数量：{0},检测的mac地址为{1}", recvMacList.Count, mac));
+                            lock (recvMacList)
+                            {
+                                recvMacList.Add(mac); //从Client端接受到的消息
+                                LogHelper.WriteLog(String.Format("接收到检测结果，MAC数量：{0},检测的mac地址为{1}", recvMacList.Count, mac));
+                            }
 
                             //检测当前Mac地址
                             if (MainWindow._xlsMac.Contains(mac))
@@ -216,7 +222,7 @@ namespace SoftwareInspect
             }
             catch (JsonReaderException ex)
             {
-                Console.WriteLine(ex.Data?.ToString() + "is not valid json!");
+                LogHelper.WriteLog("Message is not valid json! " + ex.Message);
             }
         }
 
@@ -268,7 +274,8 @@ namespace SoftwareInspect
             nf.Notify(message);
 
             //将当前的MAC地址对应的IP地址放入对应的连接表中...
-            ConnectIpMac[Context.UserEndPoint.Address] = message.Mac;
+            lock (ConnectIpMac.SyncRoot)
+                ConnectIpMac[Context.UserEndPoint.Address] = message.Mac;
 
 
            var ipMac = string.Format("{0}:{1}", Context.UserEndPoint.Address, Context.UserEndPoint.Port);
@@ -283,7 +290,6 @@ namespace SoftwareInspect
                 {
                     try
                     {
-                        EndInspectMsg.Id = SoftwareInspect.Utils.CfgHelper.Password();
                         Send(EndInspectMsg.ToString());
                     }
                     catch (Exception ex)
@@ -317,8 +323,7 @@ namespace SoftwareInspect
             ToClientMsg jToClientMsg = new ToClientMsg()
             {
                 MsgType = MESSAGETYPE.EXITINSPECT_MSGTYPE,
-                Result = isPasswordOk,
-                Id = SoftwareInspect.Utils.CfgHelper.Password()
+                Result = isPasswordOk
             };
             Send(jToClientMsg.ToString());
         }
@@ -386,7 +391,7 @@ namespace SoftwareInspect
             //检查ini文件是否存在
             if (File.Exists(iniFullPath))
             {
-                FileStream fi = File.Open(iniFullPath, FileMode.Open);
+                FileStream fi = File.Open(iniFullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 using (StreamReader reader = new StreamReader(fi))
                 {
                     int readLine = 0;
@@ -457,7 +462,7 @@ namespace SoftwareInspect
             _exited = new ManualResetEvent(false);
             _queue = new ConcurrentQueue<ClientInfo>();
             _cancellationTokenSource = new CancellationTokenSource();
-            _processingTask = Task.Factory.StartNew(() => ProcessQueue(_cancellationTokenSource.Token), _cancellationTokenSource.Token);
+            _processingTask = Task.Factory.StartNew(() => ProcessQueue(_cancellationTokenSource.Token));
         }
 
         public int Count { get => _queue.Count; }
@@ -479,7 +484,8 @@ namespace SoftwareInspect
                             //写入Client中的数据
                             db.writeSoftwareOneInfo(message);
                             MessageHandle.saveDBMacList.Add(message.Mac);
-                            MessageHandle.recvMacList.Add(message.Mac);
+                            lock (MessageHandle.recvMacList)
+                                MessageHandle.recvMacList.Add(message.Mac);
                             //UI 显示....
                             MainWindow.UpdateCount();
                         }
@@ -539,6 +545,8 @@ namespace SoftwareInspect
 
         public void Close()
         {
+            if (!_enabled)
+                return;
             _enabled = false;
             _cancellationTokenSource.Cancel();
             _processingTask.Wait();
