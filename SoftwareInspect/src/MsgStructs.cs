@@ -12,7 +12,7 @@ namespace SoftwareInspect
         [JsonProperty("result")]
         public Boolean Result;
         [JsonProperty("id")]
-        public String Id;
+        public string Id;
 
         public override string ToString()
         {
@@ -27,7 +27,7 @@ namespace SoftwareInspect
         [JsonProperty("result")]
         public Boolean Result;
         [JsonProperty("id")]
-        public String Id;
+        public string Id;
         [JsonProperty("computers")]
         public List<Computer> computers;
 
@@ -42,7 +42,7 @@ namespace SoftwareInspect
         [JsonProperty("code")]
         public int Code { get; set; }
         [JsonProperty("taskId")]
-        public String TaskId { get; set; }
+        public string TaskId { get; set; }
 
     }
 
@@ -53,7 +53,7 @@ namespace SoftwareInspect
         [JsonProperty("result")]
         public Boolean Result;
         [JsonProperty("id")]
-        public String Id;
+        public string Id;
         [JsonProperty("payload")]
         public StartResponse payload { get; set; }
  
@@ -66,7 +66,7 @@ namespace SoftwareInspect
         [JsonProperty("result")]
         public Boolean Result;
         [JsonProperty("id")]
-        public String Id;
+        public string Id;
         [JsonProperty("payload")]
         public InspectResult payload { get; set; }
     }
@@ -78,7 +78,7 @@ namespace SoftwareInspect
         [JsonProperty("result")]
         public Boolean Result;
         [JsonProperty("id")]
-        public String Id;
+        public string Id;
         [JsonProperty("installs")]
         public List<Install> installs;
 
@@ -94,7 +94,7 @@ namespace SoftwareInspect
         [JsonProperty("result")]
         public Boolean Result;
         [JsonProperty("id")]
-        public String Id;
+        public string Id;
         [JsonProperty("absences")]
         public List<PersonalInfo> absences;
 

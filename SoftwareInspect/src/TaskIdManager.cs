@@ -4,9 +4,9 @@ namespace SoftwareInspect
     {
         private string taskId;
 
-        public void  SetTaskId(string taskId)
+        public void SetTaskId(string taskId)
         {
-            lock(lck)
+            lock (lck)
             {
                 this.taskId = taskId;
             }

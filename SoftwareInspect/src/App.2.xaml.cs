@@ -1,8 +1,0 @@
-using System.Windows;
-
-namespace SoftwareInspect
-{
-    public partial class App : Application
-    {
-    }
-}
