@@ -52,12 +52,12 @@ namespace SoftwareInspect
             }
         }
 
-        public static void InitUnDetectedDeviceInfo(Dictionary<string, PersonalInfo> _macPerson)
+        public static void InitUnDetectedDeviceInfo(Dictionary<string, PersonalInfo> macPerson)
         {
             lock (_lock)
             {
                 macDevice.Clear();
-                foreach (var entry in _macPerson)
+                foreach (var entry in macPerson)
                 {
                     if (!macDevice.ContainsKey(entry.Key))
                     {

@@ -59,13 +59,13 @@ namespace SoftwareInspect
 
             }
         }
-        public static void InitUnDetectedDeviceInfo(Dictionary<string, PersonalInfo> _macPerson)
+        public static void InitUnDetectedDeviceInfo(Dictionary<string, PersonalInfo> macPerson)
         {
             lock (_lock)
             {
                 macDevice.Clear(); // 确保每次都从干净的状态开始
 
-                foreach (var kvp in _macPerson)
+                foreach (var kvp in macPerson)
                 {
                     if (!macDevice.ContainsKey(kvp.Key))
                     {

@@ -30,7 +30,7 @@ namespace SoftwareInspect
                 return;
             }
             CfgHelper.getConfig().IP = tb_server.Text.Trim();
-            if (IsCorrentIP(CfgHelper.IP()))
+            if (IsCorrectIP(CfgHelper.IP()))
             {
                 CfgHelper.SaveConfig();
                 string fullPath = Path.GetFullPath(_clientLocalPath);
@@ -89,7 +89,7 @@ namespace SoftwareInspect
             }
         }
 
-        private static bool IsCorrentIP(string ip)
+        private static bool IsCorrectIP(string ip)
         {
             Regex regex = new Regex(@"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$");
             return regex.IsMatch(ip);

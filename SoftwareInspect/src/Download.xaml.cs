@@ -32,7 +32,7 @@ namespace SoftwareInspect
             }
             string input = tb_server.Text.Trim();
             CfgHelper.getConfig().IP = input;
-            if (!IsCorrentIP(input))
+            if (!IsCorrectIP(input))
             {
                 MessageBox.Show("服务器IP无效!", "系统提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -98,7 +98,7 @@ namespace SoftwareInspect
             MessageBox.Show("下载成功!", "系统提示", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
-        private static bool IsCorrentIP(string ip)
+        private static bool IsCorrectIP(string ip)
         {
             return TryNormalizeHost(ip, out _);
         }

@@ -34,7 +34,7 @@ namespace SoftwareInspect
 
     }
 
-    public class InspectMessageaHandle : WebSocketBehavior
+    public class InspectMessageHandle : WebSocketBehavior
     {
         public static ClientInfo Parse(JObject jObj)
         {
@@ -88,9 +88,9 @@ namespace SoftwareInspect
                     string ip = Context.UserEndPoint.Address.ToString();
 
                     String mac = "无";
-                    if (_dictMacIp.ContainsKey(ip))
+                    if (_dictIpMac.ContainsKey(ip))
                     {
-                        mac = _dictMacIp[ip];
+                        mac = _dictIpMac[ip];
                     }
 
                     String logData = e.Data;
@@ -201,10 +201,10 @@ namespace SoftwareInspect
         private Notifier nf = new Notifier();
         private List<ClientInfo> clientInfos = new List<ClientInfo>();
 
-        static public object cntLockCilentCount = new object();
+        static public object cntLockClientCount = new object();
         static public object cntLockFinishedCount = new object();
         // 获取mac地址，用于解析IP
-        private Dictionary<string, string> _dictMacIp = NetworkHelper.GetAllMacAddressesAndIppairs();
+        private Dictionary<string, string> _dictIpMac = NetworkHelper.GetAllMacAddressesAndIppairs();
 
         // 解析ini文件:版本
         private double readIniVersion()
@@ -227,18 +227,18 @@ namespace SoftwareInspect
                 }
                 if (fileStringList.Count >= 2)
                 {
-                    string word1 = fileStringList[0];
-                    string word2 = fileStringList[1];
+                    string line1 = fileStringList[0];
+                    string line2 = fileStringList[1];
 
-                    if (word1.Equals("[VersionInfo]"))
+                    if (line1.Equals("[VersionInfo]"))
                     {
-                        int indexNum = word2.IndexOf("VerNum");
+                        int indexNum = line2.IndexOf("VerNum");
                         if (indexNum == 0)
                         {
-                            indexNum = word2.IndexOf("=");
+                            indexNum = line2.IndexOf("=");
                             if (indexNum != -1)
                             {
-                                string checkVerNum = (word2.Substring(indexNum + 1, word2.Length - indexNum - 1));
+                                string checkVerNum = (line2.Substring(indexNum + 1, line2.Length - indexNum - 1));
                                 LogHelper.WriteLog($"服务端ini版本信息：{checkVerNum}");
                                 return (Double.Parse(checkVerNum.Trim()));
                             }

@@ -130,7 +130,7 @@ namespace SoftwareInspect
 
             thisWnd.Dispatcher.BeginInvoke(new System.Threading.ThreadStart(delegate
             {
-                thisWnd.stop_inpect_click();
+                thisWnd.stop_inspect_click();
             }), null);
 
         }
@@ -286,7 +286,7 @@ namespace SoftwareInspect
 
         }
 
-        private void stop_inpect_click()
+        private void stop_inspect_click()
         {
             clickTime = DateTime.Now;
             if (MainWindow.sMainWindow != this)
@@ -321,7 +321,7 @@ namespace SoftwareInspect
             }
             else
             {
-                stop_inpect_click();
+                stop_inspect_click();
             }
         }
 
@@ -509,9 +509,9 @@ namespace SoftwareInspect
 
             {
                 ExcelHelper.SaveFile(_templateFile, outputFile
-                , (scrPath, destPath) =>
+                , (srcPath, destPath) =>
                 {
-                    File.Copy(scrPath, destPath, true);
+                    File.Copy(srcPath, destPath, true);
 
 
                     string path = CfgHelper.DbPath();

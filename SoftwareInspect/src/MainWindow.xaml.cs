@@ -107,7 +107,7 @@
               LogHelper.WriteLog("服务端停止执行云端检测");
               thisWnd.Dispatcher.BeginInvoke(new ThreadStart(() =>
               {
-                  thisWnd.stop_inpect_click();
+                  thisWnd.stop_inspect_click();
               }));
           }
 
@@ -327,7 +327,7 @@
           /// Stops the listeners, restores the idle UI, waits up to five seconds for pending
           /// writes, then logs a summary and clears the check window's results.
           /// </summary>
-          private void stop_inpect_click()
+          private void stop_inspect_click()
           {
               // Refreshing the time here gives the debounce in bn_inspect_Click its one-second
               // window after a stop.
@@ -380,7 +380,7 @@
               }
               else
               {
-                  stop_inpect_click();
+                  stop_inspect_click();
               }
 
               // Mocking
@@ -735,9 +735,9 @@
               string companyName = CfgHelper.CompanyName();
               string destFile = string.Format("{0}-{1}.xls", _outputName, companyName);
 
-              ExcelHelper.SaveFile(_templateFile, destFile, (scrPath, destPath) =>
+              ExcelHelper.SaveFile(_templateFile, destFile, (srcPath, destPath) =>
               {
-                  File.Copy(scrPath, destPath, true);
+                  File.Copy(srcPath, destPath, true);
 
                   string dbPath = CfgHelper.DbPath();
                   Dictionary<long, List<string>> dictPerson;
@@ -853,30 +853,30 @@
               string os_list = "", os_defos_list = "", os_office_list = "", os_av_list = "", os_cad_list = "", os_db_list = "";
               foreach (var soft in softwares)
               {
-                  List<string> l = new List<string>();
+                  List<string> fields = new List<string>();
 
-                  l.Add(soft.Name);
-                  l.Add(soft.Version);
-                  l.Add(soft.Id);
-                  l.Add(soft.Date);
-                  l.Add(soft.Type);
+                  fields.Add(soft.Name);
+                  fields.Add(soft.Version);
+                  fields.Add(soft.Id);
+                  fields.Add(soft.Date);
+                  fields.Add(soft.Type);
 
                   string text = "";
                   // Joins name, version, id and date, skipping blank ones; the fifth item, Type,
                   // is excluded here and only picks the column. Example: name N, blank version, id
                   // I, date D gives "N，\nI，\nD。", and a blank name gives no leading separator.
-                  for (int i = 0; i < l.Count - 1; ++i)
+                  for (int i = 0; i < fields.Count - 1; ++i)
                   {
-                      if (string.IsNullOrWhiteSpace(l[i])) continue;
+                      if (string.IsNullOrWhiteSpace(fields[i])) continue;
                       if (text.Length > 0) text += "，\n";
-                      text += l[i];
+                      text += fields[i];
                   }
                   if (!string.IsNullOrWhiteSpace(text))
                   {
                       text += "。";
                   }
 
-                  switch (l[l.Count - 1])
+                  switch (fields[fields.Count - 1])
                   {
                       case "os":
                           if (!string.IsNullOrWhiteSpace(os_list)) os_list += _lineBreaker;
@@ -954,7 +954,7 @@
                   }
               }
 
-              DateTime checkDate2 = DateTime.Today.AddDays(-10);
+              DateTime tenDaysAgo = DateTime.Today.AddDays(-10);
 
               foreach (var soft in groupList)
               {
@@ -964,8 +964,8 @@
                   row.Add(getSoftwareTypeString(soft.Key.type));
                   row.Add(soft.Count().ToString());
 
-                  uint num = 0;
-                  uint num2 = 0;
+                  uint installedInTenDays = 0;
+                  uint installedSinceCheckDate = 0;
 
                   foreach (var info in soft)
                   {
@@ -986,12 +986,12 @@
                           LogHelper.WriteLog(string.Format("dtInstall解析失败: {0},错误原因: {1},容错采用时间:{2}", info.Date, e.Message, dt));
                       }
 
-                      if (dt > checkDate2) ++num;
-                      if (dt > checkDate) ++num2;
+                      if (dt > tenDaysAgo) ++installedInTenDays;
+                      if (dt > checkDate) ++installedSinceCheckDate;
                   }
 
-                  row.Add(num.ToString());
-                  row.Add(num2.ToString());
+                  row.Add(installedInTenDays.ToString());
+                  row.Add(installedSinceCheckDate.ToString());
 
                   resList.Add(row);
               }

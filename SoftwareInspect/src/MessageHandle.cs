@@ -320,13 +320,13 @@ namespace SoftwareInspect
             {
                 JObject jObj = (JObject)JsonConvert.DeserializeObject(data);
                 string version = jObj["version"].ToString();
-                double v_u = double.Parse(version);
+                double clientVersion = double.Parse(version);
                 LogHelper.WriteLog(String.Format("客户端{0},ini版本{1}", Context.UserEndPoint, version));
 
                 try
                 {
                     LogHelper.WriteLog(String.Format("客户端{0},ini版本{1},{2}", Context.UserEndPoint, version, iniVersion));
-                    if (v_u < iniVersion)
+                    if (clientVersion < iniVersion)
                     {
                         string path = @".\SoftwareInspect\checkSoftList.ini";
                         string fullpath = Path.GetFullPath(path);
@@ -342,7 +342,7 @@ namespace SoftwareInspect
                 }
                 catch (Exception e)
                 {
-                    LogHelper.WriteLog(String.Format("Send {0} 错误 {1}", v_u < iniVersion ? "ini文件" : "检查消息", e.Message));
+                    LogHelper.WriteLog(String.Format("Send {0} 错误 {1}", clientVersion < iniVersion ? "ini文件" : "检查消息", e.Message));
                 }
             }
             catch (Exception e)
@@ -387,9 +387,9 @@ namespace SoftwareInspect
                             i = line2.IndexOf("=");
                             if (i != -1)
                             {
-                                string verionStr = line2.Substring(i + 1, line2.Length - i - 1);
-                                LogHelper.WriteLog(String.Format("服务端ini版本信息：{0}", verionStr));
-                                return double.Parse(verionStr.Trim());
+                                string versionStr = line2.Substring(i + 1, line2.Length - i - 1);
+                                LogHelper.WriteLog(String.Format("服务端ini版本信息：{0}", versionStr));
+                                return double.Parse(versionStr.Trim());
                             }
                         }
                     }

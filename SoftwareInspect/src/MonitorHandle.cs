@@ -20,7 +20,7 @@ namespace SoftwareInspect
         }
         private void SendResult(MESSAGETYPE msgType, String id, String taskId,int code = 0, Boolean r = true)
         {
-            var x = new ToWebClientStartMsg
+            var msg = new ToWebClientStartMsg
             {
                 MsgType = msgType,
                 Id = id,
@@ -32,29 +32,29 @@ namespace SoftwareInspect
                 }
             };
             LogHelper.WriteLog(string.Format("inspect is working, ignore this request"));
-            Send(JsonConvert.SerializeObject(x));
+            Send(JsonConvert.SerializeObject(msg));
         }
         private void SendStopResult(MESSAGETYPE msgType, String id, String taskId, int code = 0, Boolean r = true)
         {
             string dbpath = CfgHelper.DbPath();
             List<PersonalInfo> persons;
             List<SoftwareInfo> softwareinfos;
-            using (DBHelper ms = new DBHelper(dbpath, true))
+            using (DBHelper db = new DBHelper(dbpath, true))
             {
-                ms.readPersonsAndSoftwares(out persons, out softwareinfos);
-                var x = new ToWebClientResultMsg();
-                x.MsgType = msgType;
-                x.Result = r;
-                x.Id = id;
+                db.readPersonsAndSoftwares(out persons, out softwareinfos);
+                var msg = new ToWebClientResultMsg();
+                msg.MsgType = msgType;
+                msg.Result = r;
+                msg.Id = id;
                 // add result payload
-                x.payload = new InspectResult
+                msg.payload = new InspectResult
                 {
                     Code = code,
                     TaskId = taskId,
                     persons = persons,
                     SoftwareInfoList = softwareinfos
                 };
-                string result = JsonConvert.SerializeObject(x);
+                string result = JsonConvert.SerializeObject(msg);
                 LogHelper.WriteLog(string.Format("Inspect result: {0}", result));
                 Send(result);
             }
@@ -91,20 +91,20 @@ namespace SoftwareInspect
                 {
                     LogHelper.WriteLog(string.Format("client msg = {0}", e.Data));
                     JObject jo = (JObject)JsonConvert.DeserializeObject(e.Data);
-                    MESSAGETYPE c = (MESSAGETYPE)(jo["msg_type"].ToObject<Int32>());
-                    switch (c)
+                    MESSAGETYPE msgType = (MESSAGETYPE)(jo["msg_type"].ToObject<Int32>());
+                    switch (msgType)
                     {
                         case MESSAGETYPE.WEB_START_MSGTYPE:
                             string taskId;
                             if (!jo.ContainsKey("taskId"))
                             {
-                                SendResult((MESSAGETYPE)c, "WebStart", "", 1002, false);
+                                SendResult((MESSAGETYPE)msgType, "WebStart", "", 1002, false);
                                 return;
                             }
                             taskId = jo["taskId"].ToObject<string>();
                             if (string.IsNullOrEmpty(taskId))
                             {
-                                SendResult((MESSAGETYPE)c, "WebStart", "", 1002, false);
+                                SendResult((MESSAGETYPE)msgType, "WebStart", "", 1002, false);
                                 return;
                             }
                             double time = 60000;
@@ -115,7 +115,7 @@ namespace SoftwareInspect
                             /// 定时器只接受 1 到 Int32.MaxValue 毫秒
                             if (time <= 0 || time > Int32.MaxValue)
                             {
-                                SendResult((MESSAGETYPE)c, "WebStart", taskId, 1002, false);
+                                SendResult((MESSAGETYPE)msgType, "WebStart", taskId, 1002, false);
                                 return;
                             }
                             if (MainWindow.getMainWindow()._startCheck)
@@ -123,7 +123,7 @@ namespace SoftwareInspect
                                 /// 如果当前在检测，检测taskid是否一致
                                 if(MainWindow.TaskIdManager.GetTaskId() == taskId)
                                 {
-                                    SendResult((MESSAGETYPE)c, "WebStart",taskId, 1000, false);
+                                    SendResult((MESSAGETYPE)msgType, "WebStart",taskId, 1000, false);
                                     return;
                                 }
                                 else
@@ -134,43 +134,43 @@ namespace SoftwareInspect
                             }
                             MainWindow.TaskIdManager.SetTaskId(taskId);
                             handleWebStart(time);
-                            SendResult((MESSAGETYPE)c, "WebStart", taskId);
+                            SendResult((MESSAGETYPE)msgType, "WebStart", taskId);
                             break;
                         case MESSAGETYPE.WEB_STOP_MSGTYPE:
                             /// 如果当前不在检测中，直接返回
                             if(!MainWindow.getMainWindow()._startCheck)
                             {
-                                SendResult((MESSAGETYPE)c, "WebStop", MainWindow.TaskIdManager.GetTaskId(), 1001, false);
+                                SendResult((MESSAGETYPE)msgType, "WebStop", MainWindow.TaskIdManager.GetTaskId(), 1001, false);
                                 return;
                             }
                             handleWebStop(e.Data);
-                            SendStopResult((MESSAGETYPE)c, "WebStop", MainWindow.TaskIdManager.GetTaskId());
+                            SendStopResult((MESSAGETYPE)msgType, "WebStop", MainWindow.TaskIdManager.GetTaskId());
                             break;
                         case MESSAGETYPE.WEB_RESULT_MSGTYPE:
                             if (!jo.ContainsKey("taskId"))
                             {
-                                SendResult((MESSAGETYPE)c, "WebResult", "", 1002, false);
+                                SendResult((MESSAGETYPE)msgType, "WebResult", "", 1002, false);
                                 return;
                             }
                             string taskid;
                             taskid = jo["taskId"].ToObject<string>();
                             if (string.IsNullOrEmpty(taskid))
                             {
-                                SendResult((MESSAGETYPE)c, "WebResult", "", 1002, false);
+                                SendResult((MESSAGETYPE)msgType, "WebResult", "", 1002, false);
                                 return;
                             }
                             /// 如果检测进程中的taskId 不是相同的，不能获取结果
                             if (MainWindow.TaskIdManager.GetTaskId() != taskid)
                             {
-                                SendResult((MESSAGETYPE)c, "WebResult", taskid, 1003, false);
+                                SendResult((MESSAGETYPE)msgType, "WebResult", taskid, 1003, false);
                                 return;
                             }   
                             if (timer.Enabled)
                             {
-                                SendResult((MESSAGETYPE)c, "WebResult", taskid, 1000, false);
+                                SendResult((MESSAGETYPE)msgType, "WebResult", taskid, 1000, false);
                                 return;
                             }
-                            SendStopResult((MESSAGETYPE)c, "WebResult", taskid);
+                            SendStopResult((MESSAGETYPE)msgType, "WebResult", taskid);
                             break;
                     }
                 }

@@ -36,9 +36,9 @@ namespace SoftwareInspect
         /// <param name="e"></param>
         private void bn_download_Click(object sender, RoutedEventArgs e)
         {
-            ExcelHelper.SaveFile(_templateFile, _outputName, (scrPath, destPath) =>
+            ExcelHelper.SaveFile(_templateFile, _outputName, (srcPath, destPath) =>
             {
-                File.Copy(scrPath, destPath, true);
+                File.Copy(srcPath, destPath, true);
             });
         }
 

@@ -34,9 +34,9 @@ namespace SoftwareInspect
         private void bn_download_Click(object sender, RoutedEventArgs e)
         {
             ExcelHelper.SaveFile(_templateFile, _outputName, 
-                                (scrPath, destPath) =>
+                                (srcPath, destPath) =>
                                 {
-                                    File.Copy(scrPath, destPath, true);
+                                    File.Copy(srcPath, destPath, true);
                                 });
         }
 

@@ -25,9 +25,9 @@ namespace SoftwareInspect.Utils
             return ms;
         }
         /// <summary>
-        /// Despite the name, this writes obj as JSON to the file, replacing any existing file.
+        /// Writes obj as JSON to the file, replacing any existing file.
         /// </summary>
-        public static void getCfgByObject(object obj, string cfgFileName)
+        public static void saveCfgByObject(object obj, string cfgFileName)
         {
             if(string.IsNullOrWhiteSpace(cfgFileName))
             {
@@ -159,7 +159,7 @@ namespace SoftwareInspect.Utils
                 {
                     Directory.CreateDirectory(curDir);
                 }
-                getCfgByObject(_cfg, cfgPath);
+                saveCfgByObject(_cfg, cfgPath);
             }
         }
 

@@ -199,13 +199,13 @@ namespace SoftwareInspect.Utils
 
                 // Column 0 is a 1-based sequence number. Columns 1 to 9 take data[j][0..8], so
                 // each data row needs at least 9 entries.
-                var N = 10;
+                var columnCount = 10;
                 var style = sheet.Workbook.CreateCellStyle();
                 for (int i = 5, j = 0; j < data.Count; ++j, ++i)
                 {
                     var row = sheet.CreateRow(i);
                     var lineHeight = row.HeightInPoints;
-                    for (int k = 0; k < N; ++k)
+                    for (int k = 0; k < columnCount; ++k)
                     {
                         var cell = row.CreateCell(k);
                         
@@ -217,7 +217,7 @@ namespace SoftwareInspect.Utils
                         cell.CellStyle.BorderRight = BorderStyle.Thin;
                         cell.CellStyle.BorderTop = BorderStyle.Thin;
 
-                        var lc = 1;
+                        var lineCount = 1;
                         if (k == 0)
                         {
                             cell.SetCellValue(j + 1);
@@ -225,16 +225,16 @@ namespace SoftwareInspect.Utils
                         else 
                         {
                             cell.SetCellValue(data[j][k - 1]);
-                            lc = LineCount(data[j][k - 1].ToString());
+                            lineCount = LineCount(data[j][k - 1].ToString());
                         }
 
                         // Allows 14 points per estimated text line. For example, a value estimated
                         // at 3 lines raises the row to 42 points, unless the row is already
                         // taller.
-                        var chH = 14 * lc;
-                        if (chH > lineHeight)
+                        var textHeight = 14 * lineCount;
+                        if (textHeight > lineHeight)
                         {
-                            lineHeight = chH;
+                            lineHeight = textHeight;
                         }
                         
                     }
@@ -257,18 +257,18 @@ namespace SoftwareInspect.Utils
                 sheet.GetRow(3).GetCell(6).SetCellValue(string.Format("{0}后更新数量", checkDate));
 
 
-                var M = 4;
-                var N = 7;
+                var rowIndex = 4;
+                var columnCount = 7;
                 int w7Num=0;
                 int w8Num=0;
                 int w10Num=0;
                 int w11Num=0;
                 var style = sheet.Workbook.CreateCellStyle();
-                for (int i = 0; i < data.Count; ++i, ++M)
+                for (int i = 0; i < data.Count; ++i, ++rowIndex)
                 {
                     bool wpsFetched = false;
-                    var row = sheet.CreateRow(M);
-                    for (int j = 0; j < N; ++j)
+                    var row = sheet.CreateRow(rowIndex);
+                    for (int j = 0; j < columnCount; ++j)
                     {
                         var cell = row.CreateCell(j);
                         cell.CellStyle = style;

@@ -116,10 +116,10 @@ namespace SoftwareInspect.Utils
 
                     while ((messageLine = sr.ReadLine()) != null)
                     {
-                        var idxOnMsg = messageLine.Contains("OnMessage");
-                        var idxClientData = messageLine.Contains("ClientData");
+                        var hasOnMessage = messageLine.Contains("OnMessage");
+                        var hasClientData = messageLine.Contains("ClientData");
 
-                        if (idxOnMsg && idxClientData)
+                        if (hasOnMessage && hasClientData)
                         {
                             var idxMsgStart = messageLine.LastIndexOf("ClientData");
                             // The +1 skips the single separator character after "ClientData".

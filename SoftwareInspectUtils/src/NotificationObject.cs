@@ -62,13 +62,13 @@ namespace SoftwareInspect.Utils
         /// </summary>
         public string CheckDate
         {
-            get { return _checkData; }
+            get { return _checkDate; }
             set {
                 DateTime t = DateTime.Today;
                 if (DateTime.TryParse(value, out t))
-                    _checkData = FormatDate(t);
+                    _checkDate = FormatDate(t);
                 else
-                    _checkData = value;
+                    _checkDate = value;
                 RaisePropertyChanged(() => CheckDate);
             }
         }
@@ -113,7 +113,7 @@ namespace SoftwareInspect.Utils
         }
         private string _password = "888888";
         private string _ip = "";
-        private string _checkData = Today();
+        private string _checkDate = Today();
         private string _companyName = "";
     }
 }

@@ -214,16 +214,16 @@ namespace SoftwareInspect.Utils
             // A one-second pause separates installation from the start attempt; if no service
             // with that name exists, reading Status throws to the caller.
             Thread.Sleep(1000);
-            using (ServiceController one = new ServiceController(Path.GetFileNameWithoutExtension(servicePath)))
+            using (ServiceController service = new ServiceController(Path.GetFileNameWithoutExtension(servicePath)))
             {
                 // Starts only from Stopped or StopPending; a service that is Running or
                 // StartPending is left as it is.
-                if (one != null && (one.Status.Equals(ServiceControllerStatus.Stopped) ||
-                              one.Status.Equals(ServiceControllerStatus.StopPending)))
+                if (service != null && (service.Status.Equals(ServiceControllerStatus.Stopped) ||
+                              service.Status.Equals(ServiceControllerStatus.StopPending)))
                 {
-                    one.Start();
+                    service.Start();
                 }
-                one.Refresh();
+                service.Refresh();
             }
 
         }
