@@ -48,14 +48,14 @@ namespace SoftwareInspect
         {
             lock(_lock)
             {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     detectedDeviceInfo.Clear();
                     undetectedDeviceInfo.Clear();
                     unexpectedDeviceInfo.Clear();
                     macDevice.Clear();
                     processedUnexpectedDeviceIds.Clear();
-                }));
+                });
 
             }
         }
@@ -74,13 +74,13 @@ namespace SoftwareInspect
                     }
                 }
 
-                Application.Current.Dispatcher.Invoke((Action)(() => {
+                Application.Current.Dispatcher.Invoke(() => {
                     undetectedDeviceInfo.Clear();
                     foreach (var device in macDevice.Values)
                     {
                         undetectedDeviceInfo.Add(device);
                     }
-                }));
+                });
             }
         }
         public static void AddCheckDeviceInfo(string mac, string ip)
@@ -103,13 +103,13 @@ namespace SoftwareInspect
                     // 检查这个终端是否已经被处理过，防止重复
                     if (!detectedDeviceInfo.Any(d => d.Mac == matchedMac))
                     {
-                        Application.Current.Dispatcher.Invoke((Action)(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             var device = macDevice[matchedMac];
                             device.IP = ip;
                             undetectedDeviceInfo.Remove(device);
                             detectedDeviceInfo.Add(device);
-                        }));
+                        });
                     }
                 }
                 else
@@ -122,7 +122,7 @@ namespace SoftwareInspect
                     // ** 检查这个规范化ID是否已经被处理过 **
                     if (!processedUnexpectedDeviceIds.Contains(canonicalId))
                     {
-                        Application.Current.Dispatcher.Invoke((Action)(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             // 添加一个副本，规范化顺序，防止 UI 显示的顺序不一致
                             var device = new DeviceInfo
@@ -132,7 +132,7 @@ namespace SoftwareInspect
                                 Id = unexpectedDeviceInfo.Count + 1 
                             };
                             unexpectedDeviceInfo.Add(device);
-                        }));
+                        });
                         // ** 标记该规范化ID已被处理 **
                         processedUnexpectedDeviceIds.Add(canonicalId);
                     }
@@ -154,7 +154,7 @@ namespace SoftwareInspect
             // 检查是否需要在UI线程上执行
             if (!this.Dispatcher.CheckAccess())
             {
-                this.Dispatcher.Invoke((Action)(() => UpdateDataCount(sender, e)));
+                this.Dispatcher.Invoke(() => UpdateDataCount(sender, e));
                 return;
             }
 

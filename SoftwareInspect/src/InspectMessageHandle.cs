@@ -78,12 +78,10 @@ namespace SoftwareInspect
             {
                 if (e.IsText)
                 {
-                    var mainw = MainWindow.getMainWindow();
-
                     JObject jObj = (JObject)JsonConvert.DeserializeObject(e.Data);
 
                     String user_name = jObj.ContainsKey("user_name") ? jObj["user_name"].ToString(): "";
-                    MESSAGETYPE msgType = ((MESSAGETYPE)jObj["msg_type"].ToObject<int>());
+                    MESSAGETYPE msgType = (MESSAGETYPE)jObj["msg_type"].ToObject<int>();
 
                     string ip = Context.UserEndPoint.Address.ToString();
 

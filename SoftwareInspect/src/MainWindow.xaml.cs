@@ -247,7 +247,6 @@
               _startCheck = true;
               IsInspecting = true;
 
-              int old_msg_cnt;
               Dictionary<long, List<SoftwareInfo>> softwares = null;
 
               using (DBHelper dbh = new DBHelper(dbPath, true))
@@ -274,7 +273,6 @@
                   MessageHandle.ClearSavedDBMacList();
                   MessageHandle.nf.Clear();
 
-                  old_msg_cnt = 0;
                   // Each person id that readSoftwares still returns adds its MAC to the saved
                   // list, so reports kept in the database count toward progress from the start.
                   dbh.readSoftwares(out softwares);
@@ -334,10 +332,6 @@
               clickTime = DateTime.Now;
               // Points the static reference back at this window before any static helper used
               // later reads it.
-              if (sMainWindow != this)
-                  sMainWindow = this;
-
-              string dbPath = CfgHelper.DbPath();
               if (sMainWindow != this)
                   sMainWindow = this;
 

@@ -26,7 +26,7 @@ namespace SoftwareInspect
         /// <param name="cachekey">缓存Key</param>
         public static object ReadMemoryCache(string cachekey)
         {
-            System.Object obj = (System.Object)HttpRuntime.Cache.Get(cachekey);
+            object obj = HttpRuntime.Cache.Get(cachekey);
             if (obj != null)
                 return obj;
             else

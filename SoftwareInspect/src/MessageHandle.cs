@@ -356,7 +356,6 @@ namespace SoftwareInspect
 
         public static double readIniVersion()
         {
-            String verNum = String.Empty;
             List<string> lines = new List<string>();
             string path = @".\SoftwareInspect\checkSoftList.ini";
             string fullpath = Path.GetFullPath(path);

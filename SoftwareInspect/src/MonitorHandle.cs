@@ -91,20 +91,20 @@ namespace SoftwareInspect
                 {
                     LogHelper.WriteLog(string.Format("client msg = {0}", e.Data));
                     JObject jo = (JObject)JsonConvert.DeserializeObject(e.Data);
-                    MESSAGETYPE msgType = (MESSAGETYPE)(jo["msg_type"].ToObject<Int32>());
+                    MESSAGETYPE msgType = (MESSAGETYPE)jo["msg_type"].ToObject<Int32>();
                     switch (msgType)
                     {
                         case MESSAGETYPE.WEB_START_MSGTYPE:
                             string taskId;
                             if (!jo.ContainsKey("taskId"))
                             {
-                                SendResult((MESSAGETYPE)msgType, "WebStart", "", 1002, false);
+                                SendResult(msgType, "WebStart", "", 1002, false);
                                 return;
                             }
                             taskId = jo["taskId"].ToObject<string>();
                             if (string.IsNullOrEmpty(taskId))
                             {
-                                SendResult((MESSAGETYPE)msgType, "WebStart", "", 1002, false);
+                                SendResult(msgType, "WebStart", "", 1002, false);
                                 return;
                             }
                             double time = 60000;
@@ -115,7 +115,7 @@ namespace SoftwareInspect
                             /// 定时器只接受 1 到 Int32.MaxValue 毫秒
                             if (time <= 0 || time > Int32.MaxValue)
                             {
-                                SendResult((MESSAGETYPE)msgType, "WebStart", taskId, 1002, false);
+                                SendResult(msgType, "WebStart", taskId, 1002, false);
                                 return;
                             }
                             if (MainWindow.getMainWindow()._startCheck)
@@ -123,7 +123,7 @@ namespace SoftwareInspect
                                 /// 如果当前在检测，检测taskid是否一致
                                 if(MainWindow.TaskIdManager.GetTaskId() == taskId)
                                 {
-                                    SendResult((MESSAGETYPE)msgType, "WebStart",taskId, 1000, false);
+                                    SendResult(msgType, "WebStart",taskId, 1000, false);
                                     return;
                                 }
                                 else
@@ -134,43 +134,43 @@ namespace SoftwareInspect
                             }
                             MainWindow.TaskIdManager.SetTaskId(taskId);
                             handleWebStart(time);
-                            SendResult((MESSAGETYPE)msgType, "WebStart", taskId);
+                            SendResult(msgType, "WebStart", taskId);
                             break;
                         case MESSAGETYPE.WEB_STOP_MSGTYPE:
                             /// 如果当前不在检测中，直接返回
                             if(!MainWindow.getMainWindow()._startCheck)
                             {
-                                SendResult((MESSAGETYPE)msgType, "WebStop", MainWindow.TaskIdManager.GetTaskId(), 1001, false);
+                                SendResult(msgType, "WebStop", MainWindow.TaskIdManager.GetTaskId(), 1001, false);
                                 return;
                             }
                             handleWebStop(e.Data);
-                            SendStopResult((MESSAGETYPE)msgType, "WebStop", MainWindow.TaskIdManager.GetTaskId());
+                            SendStopResult(msgType, "WebStop", MainWindow.TaskIdManager.GetTaskId());
                             break;
                         case MESSAGETYPE.WEB_RESULT_MSGTYPE:
                             if (!jo.ContainsKey("taskId"))
                             {
-                                SendResult((MESSAGETYPE)msgType, "WebResult", "", 1002, false);
+                                SendResult(msgType, "WebResult", "", 1002, false);
                                 return;
                             }
                             string taskid;
                             taskid = jo["taskId"].ToObject<string>();
                             if (string.IsNullOrEmpty(taskid))
                             {
-                                SendResult((MESSAGETYPE)msgType, "WebResult", "", 1002, false);
+                                SendResult(msgType, "WebResult", "", 1002, false);
                                 return;
                             }
                             /// 如果检测进程中的taskId 不是相同的，不能获取结果
                             if (MainWindow.TaskIdManager.GetTaskId() != taskid)
                             {
-                                SendResult((MESSAGETYPE)msgType, "WebResult", taskid, 1003, false);
+                                SendResult(msgType, "WebResult", taskid, 1003, false);
                                 return;
                             }   
                             if (timer.Enabled)
                             {
-                                SendResult((MESSAGETYPE)msgType, "WebResult", taskid, 1000, false);
+                                SendResult(msgType, "WebResult", taskid, 1000, false);
                                 return;
                             }
-                            SendStopResult((MESSAGETYPE)msgType, "WebResult", taskid);
+                            SendStopResult(msgType, "WebResult", taskid);
                             break;
                     }
                 }
@@ -189,7 +189,7 @@ namespace SoftwareInspect
                 System.Timers.Timer t = (System.Timers.Timer)sender;
                 t.Close();
             }
-            catch (Exception exp)
+            catch (Exception)
             {
                 LogHelper.WriteLog(string.Format("Inspect result: {0}", MainWindow.TaskIdManager.GetTaskId()));
             }

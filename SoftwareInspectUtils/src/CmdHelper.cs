@@ -38,7 +38,7 @@ namespace SoftwareInspect.Utils
                 {
                     string[] cmdstrs = { cmd };
                     // Cmd returns once its shell has exited, so no shell is left to close.
-                    string resluts = Cmd(cmdstrs);
+                    Cmd(cmdstrs);
                 }
             }
             catch (Exception)
@@ -74,7 +74,7 @@ namespace SoftwareInspect.Utils
                 if(File.Exists(_dotNetPath))
                 {
                     string[] cmdstrs = { cmd };
-                    string resluts = Cmd(cmdstrs);
+                    Cmd(cmdstrs);
                 }
             }
             catch (Exception)

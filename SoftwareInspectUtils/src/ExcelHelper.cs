@@ -225,7 +225,7 @@ namespace SoftwareInspect.Utils
                         else 
                         {
                             cell.SetCellValue(data[j][k - 1]);
-                            lineCount = LineCount(data[j][k - 1].ToString());
+                            lineCount = LineCount(data[j][k - 1]);
                         }
 
                         // Allows 14 points per estimated text line. For example, a value estimated
@@ -238,7 +238,7 @@ namespace SoftwareInspect.Utils
                         }
                         
                     }
-                    row.HeightInPoints = (float)lineHeight;
+                    row.HeightInPoints = lineHeight;
                 }
             });
         }
@@ -280,9 +280,9 @@ namespace SoftwareInspect.Utils
                         //Patch version from name for WPS
                         if (!wpsFetched)
                         {
-                            var pool = data[i][2].ToString();
+                            var pool = data[i][2];
                             if (pool.Equals("办公软件"))
-                                data[i][1] = GetVersionFromSoftwareName(data[i][0].ToString(),data[i][1].ToString(),"WPS ");
+                                data[i][1] = GetVersionFromSoftwareName(data[i][0],data[i][1],"WPS ");
                             wpsFetched = true;
                         }
                         
@@ -294,20 +294,20 @@ namespace SoftwareInspect.Utils
                             cell.SetCellValue(int.Parse(data[i][j - 1]));
                         }
                     }
-                    var type = data[i][2].ToString();
+                    var type = data[i][2];
                     // "Windows 8" is tested before the others. Note that the "Windows 10" and
                     // "Windows 11" checks would never match "Windows 1" alone, because the full
                     // text is compared. Each row counts toward at most one total.
                     if (type.Equals("操作系统")||type.Equals("预装操作系统"))
                     {
-                        if (data[i][0].ToString().IndexOf("Windows 8")>=0)
-                            w8Num+= int.Parse(data[i][3].ToString());
-                        else if (data[i][0].ToString().IndexOf("Windows 10")>=0)
-                            w10Num += int.Parse(data[i][3].ToString());
-                        else if (data[i][0].ToString().IndexOf("Windows 11") >= 0)
-                            w11Num += int.Parse(data[i][3].ToString());
-                        else if (data[i][0].ToString().IndexOf("Windows 7") >= 0)
-                            w7Num+= int.Parse(data[i][3].ToString());
+                        if (data[i][0].IndexOf("Windows 8")>=0)
+                            w8Num+= int.Parse(data[i][3]);
+                        else if (data[i][0].IndexOf("Windows 10")>=0)
+                            w10Num += int.Parse(data[i][3]);
+                        else if (data[i][0].IndexOf("Windows 11") >= 0)
+                            w11Num += int.Parse(data[i][3]);
+                        else if (data[i][0].IndexOf("Windows 7") >= 0)
+                            w7Num+= int.Parse(data[i][3]);
                     }
                 }
                 sheet.GetRow(2).GetCell(1).SetCellValue(w7Num);
@@ -421,9 +421,8 @@ namespace SoftwareInspect.Utils
                 foreach (string line in lines)
                 {
                     int len = 0;
-                    string tempLine = line; 
 
-                    foreach (char c in tempLine) {
+                    foreach (char c in line) {
                         if (c >= 0x4E00 && c <= 0x9FA5) {
                             len += 2;
                         } else {

@@ -112,7 +112,6 @@ namespace SoftwareInspect.Utils
                 using (StreamReader sr = new StreamReader(dlg.FileName, true))
                 {
                     string messageLine = null;
-                    MockState state = MockState.Idle;
 
                     while ((messageLine = sr.ReadLine()) != null)
                     {

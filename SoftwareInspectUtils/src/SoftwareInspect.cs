@@ -202,7 +202,7 @@ namespace SoftwareInspect.Utils
                 if(File.Exists(_dotNetPath))
                 {
                     string[] cmd = { installContent };
-                    string result = CmdHelper.Cmd(cmd);
+                    CmdHelper.Cmd(cmd);
                 }
 
             }
@@ -241,7 +241,7 @@ namespace SoftwareInspect.Utils
                 if(File.Exists(_dotNetPath))
                 {
                     string[] cmd = { uninstallContent };
-                    string result = CmdHelper.Cmd(cmd);
+                    CmdHelper.Cmd(cmd);
                 }
             }
             catch
@@ -272,7 +272,7 @@ namespace SoftwareInspect.Utils
             myprocess.StandardInput.AutoFlush = true;
             for (int i = 0; i < cmd.Length; i++)
             {
-                myprocess.StandardInput.WriteLine(cmd[i].ToString());
+                myprocess.StandardInput.WriteLine(cmd[i]);
             }
             // Without the trailing exit the shell keeps waiting on its input, and ReadToEnd below
             // would not return.
@@ -532,7 +532,6 @@ namespace SoftwareInspect.Utils
         public void clearSoftwareInfo()
         {
             SQLiteCommand cmd = new SQLiteCommand(_dbConnection);
-            cmd = new SQLiteCommand(_dbConnection);
             cmd.Transaction = _tran;
             // Like the person delete, this only lasts when Dispose commits.
             cmd.CommandText = "DELETE FROM software;";
