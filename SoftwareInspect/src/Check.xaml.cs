@@ -28,13 +28,13 @@ namespace SoftwareInspect
         /// </summary>
         public Check()
         {
-            // -------- UI 绑定 --------
+            // UI 绑定
             InitializeComponent();
             DetectedDevicesListView.DataContext = detectedDeviceInfo;
             UndetectedDevicesListView.DataContext = undetectedDeviceInfo;
             UnexpectedDevicesListView.DataContext = unexpectedDeviceInfo;
 
-            // -------- 监听数据源变化 --------
+            // 监听数据源变化
             // 当数据源的集合内容发生变化时（添加、删除、清空），自动更新计数
             detectedDeviceInfo.CollectionChanged += UpdateDataCount;
             undetectedDeviceInfo.CollectionChanged += UpdateDataCount;
@@ -99,7 +99,7 @@ namespace SoftwareInspect
 
                 if (matchedMac != null)
                 {
-                    // 1. 是清单内的终端
+                    // 是清单内的终端
                     // 检查这个终端是否已经被处理过，防止重复
                     if (!detectedDeviceInfo.Any(d => d.Mac == matchedMac))
                     {
@@ -114,12 +114,12 @@ namespace SoftwareInspect
                 }
                 else
                 {
-                    // 2. 不是清单内的终端，判断为清单外终端
-                    // ** 关键步骤：生成一个规范化的唯一ID **
+                    // 不是清单内的终端，判断为清单外终端
+                    // 生成一个规范化的唯一ID
                     macList.Sort(StringComparer.OrdinalIgnoreCase);
                     string canonicalId = string.Join(";", macList);
 
-                    // ** 检查这个规范化ID是否已经被处理过 **
+                    // 检查这个规范化ID是否已经被处理过
                     if (!processedUnexpectedDeviceIds.Contains(canonicalId))
                     {
                         Application.Current.Dispatcher.Invoke(() =>
@@ -133,7 +133,7 @@ namespace SoftwareInspect
                             };
                             unexpectedDeviceInfo.Add(device);
                         });
-                        // ** 标记该规范化ID已被处理 **
+                        // 标记该规范化ID已被处理
                         processedUnexpectedDeviceIds.Add(canonicalId);
                     }
                 }
@@ -162,7 +162,7 @@ namespace SoftwareInspect
             {
                 string tabHeader = selectedTab.Header.ToString();
 
-                // 使用 switch 或 if-else 来根据活动的标签页更新计数
+                // 根据活动的标签页更新计数
                 if (tabHeader == "已检测终端")
                 {
                     DataCountTextBlock.Text = $"共 {detectedDeviceInfo.Count} 条数据";
