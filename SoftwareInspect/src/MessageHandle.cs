@@ -304,8 +304,8 @@ namespace SoftwareInspect
         protected void  checkExitPwd(string  data)
         {
             JObject jObj = (JObject)JsonConvert.DeserializeObject(data);
-            string  Id= jObj.ContainsKey("password") ? jObj["password"].ToString() : "";
-            bool  result = Id == CfgHelper.Password();
+            string password = jObj.ContainsKey("password") ? jObj["password"].ToString() : "";
+            bool  result = password == CfgHelper.Password();
             ToClientMsg ack = new ToClientMsg()
             {
                 MsgType = MESSAGETYPE.EXITINSPECT_MSGTYPE,

@@ -280,8 +280,8 @@ namespace SoftwareInspect.Utils
                         //Patch version from name for WPS
                         if (!wpsFetched)
                         {
-                            var pool = data[i][2];
-                            if (pool.Equals("办公软件"))
+                            var category = data[i][2];
+                            if (category.Equals("办公软件"))
                                 data[i][1] = GetVersionFromSoftwareName(data[i][0],data[i][1],"WPS ");
                             wpsFetched = true;
                         }

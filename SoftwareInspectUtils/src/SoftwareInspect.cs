@@ -299,10 +299,10 @@ namespace SoftwareInspect.Utils
             if (processes != null && processes.Length != 0)
             {
                 ret = true;
-                foreach (Process proce in processes)
+                foreach (Process process in processes)
                 {
-                    if (!proce.CloseMainWindow())
-                        proce.Kill();
+                    if (!process.CloseMainWindow())
+                        process.Kill();
                 }
             }
 
